@@ -131,7 +131,7 @@ namespace DoppelHunter
             // Out-of-range values are clamped to the control minimums (50 for the threshold, 1 for
             // PDF pages), because NumericUpDown throws when Value falls below its Minimum or above
             // its Maximum.
-            numThreshold.Value = Math.Clamp(config.Threshold, 50, 100);
+            numThreshold.Value = Math.Min(Math.Max(config.Threshold, 50), 100);
             numPdfStart.Value = Math.Max(1, config.PdfStartPage);
             numPdfEnd.Value = Math.Max(1, config.PdfEndPage);
             
