@@ -390,8 +390,9 @@ namespace DoppelHunter
                     {
                         using var bmp = ImageAnalysisService.GetImageForProcessing(pair.FileA, pair.PageA);
                         // 24×24 matches the ImageList ImageSize, so the image list does not have
-                        // to rescale it.
-                        using var thumb = new Bitmap(bmp, new Size(24, 24));
+                        // to rescale it. The image list keeps this bitmap and draws from it later, so
+                        // it is not disposed here.
+                        var thumb = new Bitmap(bmp, new Size(24, 24));
                         // An icon is appended to the end of the list, so its index is always the
                         // current count minus one.
                         this.Invoke(new Action(() => { imageList.Images.Add(thumb); item.ImageIndex = imageList.Images.Count - 1; }));
