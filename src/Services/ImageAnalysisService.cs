@@ -15,7 +15,7 @@ namespace DoppelHunter.Services
         /// first, so the file is not held open and can still be deleted or moved; its page is
         /// ignored. For a PDF the page index counts from 0.
         /// </summary>
-        public static Bitmap GetImageForProcessing(string path, int page = 0)
+        public static Bitmap GetImageForProcessing(string path, int page)
         {
             if (string.Equals(Path.GetExtension(path), ".pdf", StringComparison.OrdinalIgnoreCase)) return RenderPdfPage(path, page);
             using var stream = new MemoryStream(File.ReadAllBytes(path));
