@@ -53,6 +53,15 @@ namespace DoppelHunter.Tests
             Call(form, "TextBox_DragDrop", Get<TextBox>(form, textBox),
                 new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { folder }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
 
+        private static Form1 ShowAndCompare(string a, string b)
+        {
+            var form = ShowForm();
+            Drop(form, "txtFolderA", a);
+            Drop(form, "txtFolderB", b);
+            CompareAndWait(form);
+            return form;
+        }
+
         private static ListView CompareAndWait(Form1 form)
         {
             Get<Button>(form, "btnCompare").PerformClick();
@@ -166,10 +175,8 @@ namespace DoppelHunter.Tests
         public void ASelectedPairIsPreviewedAndSelectAllSelectsEveryRow()
         {
             var (a, b) = MakeFolders();
-            using var form = ShowForm();
-            Drop(form, "txtFolderA", a);
-            Drop(form, "txtFolderB", b);
-            var list = CompareAndWait(form);
+            using var form = ShowAndCompare(a, b);
+            var list = Get<ListView>(form, "listView");
 
             list.Items[1].Selected = true;
             Application.DoEvents();
@@ -196,11 +203,8 @@ namespace DoppelHunter.Tests
             Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
             try
             {
-                using var form = ShowForm();
-                Drop(form, "txtFolderA", a);
-                Drop(form, "txtFolderB", b);
-                var list = CompareAndWait(form);
-                list.Items[0].Selected = true;
+                using var form = ShowAndCompare(a, b);
+                Get<ListView>(form, "listView").Items[0].Selected = true;
 
                 Call(form, "OpenFileLocation", false);
 
