@@ -21,6 +21,9 @@ namespace DoppelHunter
         private CancellationTokenSource? _cts;
         private CancellationTokenSource? _thumbCts;
         private readonly ImageComparisonService _comparisonService = new ImageComparisonService();
+        // The preview labels share these two fonts, so each selection change does not create new ones.
+        private readonly Font _previewBoldFont = new Font("Yu Gothic UI", 9f, FontStyle.Bold);
+        private readonly Font _previewNormalFont = new Font("Yu Gothic UI", 9f, FontStyle.Regular);
 
         private System.ComponentModel.IContainer? components;
         private Panel panelTop;
@@ -433,8 +436,8 @@ namespace DoppelHunter
             lblSizeBytesB.Text = "サイズ: " + p.SizeStrB;
             lblDateB.Text = "更新日: " + p.DateB;
 
-            var boldFont = new Font("Yu Gothic UI", 9f, FontStyle.Bold);
-            var normalFont = new Font("Yu Gothic UI", 9f, FontStyle.Regular);
+            var boldFont = _previewBoldFont;
+            var normalFont = _previewNormalFont;
             var goldColor = Color.FromArgb(255, 215, 0);
             var stdColor = Color.FromArgb(200, 200, 240);
 
@@ -497,6 +500,7 @@ namespace DoppelHunter
                 }
                 catch (Exception ex) { Debug.WriteLine(ex.Message); }
             }
+            picA.Image?.Dispose(); picB.Image?.Dispose();
             (picA.Image, picB.Image) = (null, null);
         }
 
@@ -568,7 +572,7 @@ namespace DoppelHunter
         /// One preview refresh runs after the whole loop, rather than one for every row.
         /// </summary>
         private void BtnSelectAll_Click(object? sender, EventArgs e) { _isUpdatingSelection = true; foreach (ListViewItem item in listView.Items) item.Selected = true; _isUpdatingSelection = false; ListView_SelectedIndexChanged(null, EventArgs.Empty); }
-        private void BtnDeselectAll_Click(object? sender, EventArgs e) { _isUpdatingSelection = true; foreach (ListViewItem item in listView.Items) item.Selected = false; _isUpdatingSelection = false; (picA.Image, picB.Image) = (null, null); }
+        private void BtnDeselectAll_Click(object? sender, EventArgs e) { _isUpdatingSelection = true; foreach (ListViewItem item in listView.Items) item.Selected = false; _isUpdatingSelection = false; picA.Image?.Dispose(); picB.Image?.Dispose(); (picA.Image, picB.Image) = (null, null); }
 
         protected override void Dispose(bool disposing) { if (disposing && components != null) components.Dispose(); base.Dispose(disposing); }
 
