@@ -436,16 +436,14 @@ namespace DoppelHunter
             lblSizeBytesB.Text = "サイズ: " + p.SizeStrB;
             lblDateB.Text = "更新日: " + p.DateB;
 
-            var boldFont = _previewBoldFont;
-            var normalFont = _previewNormalFont;
             var goldColor = Color.FromArgb(255, 215, 0);
             var stdColor = Color.FromArgb(200, 200, 240);
 
             // Resolution is compared by pixel area. The long cast keeps the product from
             // overflowing, since 50000 × 50000 = 2,500,000,000 is more than int.MaxValue.
-            SetLabelStyle(lblResA, lblResB, (long)p.ResolutionA.Width * p.ResolutionA.Height, (long)p.ResolutionB.Width * p.ResolutionB.Height, boldFont, normalFont, goldColor, stdColor);
-            SetLabelStyle(lblSizeBytesA, lblSizeBytesB, p.SizeBytesA, p.SizeBytesB, boldFont, normalFont, goldColor, stdColor);
-            SetLabelStyle(lblDateA, lblDateB, p.DateTimeA, p.DateTimeB, boldFont, normalFont, goldColor, stdColor);
+            SetLabelStyle(lblResA, lblResB, (long)p.ResolutionA.Width * p.ResolutionA.Height, (long)p.ResolutionB.Width * p.ResolutionB.Height, _previewBoldFont, _previewNormalFont, goldColor, stdColor);
+            SetLabelStyle(lblSizeBytesA, lblSizeBytesB, p.SizeBytesA, p.SizeBytesB, _previewBoldFont, _previewNormalFont, goldColor, stdColor);
+            SetLabelStyle(lblDateA, lblDateB, p.DateTimeA, p.DateTimeB, _previewBoldFont, _previewNormalFont, goldColor, stdColor);
         }
 
         /// <summary>
