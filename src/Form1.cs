@@ -599,11 +599,11 @@ namespace DoppelHunter
             this.imageList = new ImageList(this.components) { ImageSize = new Size(24, 24), ColorDepth = ColorDepth.Depth32Bit };
 
             panelTop = new Panel { Dock = DockStyle.Top, Height = 160, BackColor = panelBg, Padding = new Padding(16, 12, 16, 12) };
-            var lblF_A = MakeLabel("📁 フォルダ A", fontBold, textForm, new Point(16, 20));
+            lblFolderA = MakeLabel("📁 フォルダ A", fontBold, textForm, new Point(16, 20));
             txtFolderA = new TextBox { Location = new Point(100, 16), Size = new Size(720, 26), BackColor = controlBg, ForeColor = textLight, BorderStyle = BorderStyle.FixedSingle, Font = fontMono, ReadOnly = true, AllowDrop = true };
             btnFolderA = MakeButton("選択...", new Point(830, 14), new Size(90, 28), accentBlue, Color.White, fontNorm);
 
-            var lblF_B = MakeLabel("📁 フォルダ B", fontBold, textForm, new Point(16, 54));
+            lblFolderB = MakeLabel("📁 フォルダ B", fontBold, textForm, new Point(16, 54));
             txtFolderB = new TextBox { Location = new Point(100, 50), Size = new Size(720, 26), BackColor = controlBg, ForeColor = textLight, BorderStyle = BorderStyle.FixedSingle, Font = fontMono, ReadOnly = true, AllowDrop = true };
             btnFolderB = MakeButton("選択...", new Point(830, 48), new Size(90, 28), accentBlue, Color.White, fontNorm);
             chkSameFolder = new CheckBox { Text = "同一フォルダ内", Location = new Point(930, 50), AutoSize = true, ForeColor = textLight, Font = fontNorm, BackColor = Color.Transparent };
@@ -625,7 +625,7 @@ namespace DoppelHunter
             btnStop = MakeButton("■ 停止", new Point(970, 98), new Size(100, 36), Color.FromArgb(100, 100, 120), Color.White, new Font("Yu Gothic UI", 10f, FontStyle.Bold));
             btnStop.Enabled = false;
 
-            panelTop.Controls.AddRange(new Control[] { lblF_A, txtFolderA, btnFolderA, lblF_B, txtFolderB, btnFolderB, chkSameFolder, chkPixel, chkHash, chkFeature, chkRecursive, chkPdf, lblPdfPage, numPdfStart, lblPdfTo, numPdfEnd, lblPdfSuffix, lblThreshold, numThreshold, lblPct, btnCompare, btnStop });
+            panelTop.Controls.AddRange(new Control[] { lblFolderA, txtFolderA, btnFolderA, lblFolderB, txtFolderB, btnFolderB, chkSameFolder, chkPixel, chkHash, chkFeature, chkRecursive, chkPdf, lblPdfPage, numPdfStart, lblPdfTo, numPdfEnd, lblPdfSuffix, lblThreshold, numThreshold, lblPct, btnCompare, btnStop });
 
             panelMiddle = new Panel { Dock = DockStyle.Fill, BackColor = darkBg, Padding = new Padding(16, 4, 16, 4) };
             panelToolbar = new Panel { Dock = DockStyle.Top, Height = 120, BackColor = Color.Transparent };
@@ -717,7 +717,7 @@ namespace DoppelHunter
             this.Controls.Add(panelMiddle); this.Controls.Add(panelBottom); this.Controls.Add(panelTop);
             panelTop.BringToFront(); panelBottom.BringToFront(); panelMiddle.SendToBack();
             this.SuspendLayout();
-            this.ResumeLayout(true); lblFolderA = lblF_A; lblFolderB = lblF_B;
+            this.ResumeLayout(true);
         }
 
         #region Helpers
