@@ -392,10 +392,10 @@ namespace DoppelHunter
                     try
                     {
                         using var bmp = ImageAnalysisService.GetImageForProcessing(pair.FileA, pair.PageA);
-                        // 24×24 matches the ImageList ImageSize, so the image list does not have
-                        // to rescale it. The image list keeps this bitmap and draws from it later, so
+                        // Made at the image list's own size, so the image list does not have to
+                        // rescale it. The image list keeps this bitmap and draws from it later, so
                         // it is not disposed here.
-                        var thumb = new Bitmap(bmp, new Size(24, 24));
+                        var thumb = new Bitmap(bmp, imageList.ImageSize);
                         // An icon is appended to the end of the list, so its index is always the
                         // current count minus one.
                         this.Invoke(new Action(() => { imageList.Images.Add(thumb); item.ImageIndex = imageList.Images.Count - 1; }));
